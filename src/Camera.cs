@@ -81,7 +81,7 @@ internal sealed partial class Camera(Motor m)
         //- envia mesmo vazia: o PC tem que saber quando o notebook perde a câmera
         c.Json(new
         {
-            type = "cam-lista",
+            t = "cam-lista",
             cameras = cam.Select(x => new { id = x.Id, nome = x.Nome })
         });
     }
@@ -92,7 +92,7 @@ internal sealed partial class Camera(Motor m)
     {
         if (!m.Cfg.Ajustes.Camera.Ligada)
         {
-            c.Json(new { type = "cam-estado", ligada = false, motivo = "A câmera está desativada no outro computador." });
+            c.Json(new { t = "cam-estado", ligada = false, motivo = "A câmera está desativada no outro computador." });
             return;
         }
         lock (trava)
@@ -129,7 +129,7 @@ internal sealed partial class Camera(Motor m)
             catch (Exception ex)
             {
                 Ui.Log("câmera: " + ex.Message);
-                c.Json(new { type = "cam-estado", ligada = false, motivo = "A câmera não abriu: " + ex.Message });
+                c.Json(new { t = "cam-estado", ligada = false, motivo = "A câmera não abriu: " + ex.Message });
                 // A failure partway through releases whatever was already opened: the socket, the
                 // capture and the cipher.
                 PararEnvioSemTrava();
@@ -146,7 +146,7 @@ internal sealed partial class Camera(Motor m)
         if (cap == null) return;
         c.Json(new
         {
-            type = "cam-estado",
+            t = "cam-estado",
             ligada = true,
             camera = cap.Id,
             nome = cap.Nome,
@@ -399,7 +399,7 @@ internal sealed partial class Camera(Motor m)
             if (pedido)
             {
                 PararRecepcao();
-                m.Rede.Controle?.Json(new { type = "cam-parar" });
+                m.Rede.Controle?.Json(new { t = "cam-parar" });
             }
         }
         var c = m.Rede.Controle;

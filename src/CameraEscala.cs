@@ -31,6 +31,9 @@ internal sealed class CameraEscala
 
     // ── Saída NV12 ──
 
+    /// <summary>Bytes de um quadro NV12 de l×a: Y inteiro e UV com metade da altura.</summary>
+    public static int BytesNv12(int l, int a) => l * a * 3 / 2;
+
     /// <summary>
     /// <paramref name="bgra"/> é reenquadrado na janela de <paramref name="aj"/> e escrito em <paramref name="nv12"/>
     /// como NV12 de <paramref name="L"/>×<paramref name="A"/>, com U antes de V.

@@ -22,11 +22,11 @@ internal sealed partial class Camera
         if (reabrir)
         {
             PararRecepcao();
-            c.Json(new { type = "cam-parar" });
+            c.Json(new { t = "cam-parar" });
             return;
         }
         if (controles != null)
-            c.Json(new { type = "cam-controle", controles });
+            c.Json(new { t = "cam-controle", controles });
     }
 
     /// <summary>Para o recebimento e tira a imagem da câmera virtual.</summary>
@@ -101,7 +101,7 @@ internal sealed partial class Camera
                 {
                     ultimaPrevia = agora;
                     var png = CameraImagem.Previa(nv12, l, a, 960);
-                    Ui.Enviar(new { type = "camera-quadro", png = Convert.ToBase64String(png),
+                    Ui.Enviar(new { t = "camera-quadro", png = Convert.ToBase64String(png),
                         l, a, amostra = new int[] { nv12[(a/2)*l + l/4], nv12[(a/2)*l + l*3/4] } });
                 }
             }
@@ -137,7 +137,7 @@ internal sealed partial class Camera
                 var volta = new JsonObject();
                 foreach (string nome in temporarios.Keys)
                     volta[nome] = new JsonObject { ["voltar"] = true };
-                c.Json(new { type = "cam-controle", controles = volta });
+                c.Json(new { t = "cam-controle", temporarios = volta });
             }
             temporarios.Clear();
             Guia = "";
@@ -214,7 +214,7 @@ internal sealed partial class Camera
             // The time is recorded only when something is sent, so a pass with no change doesn't
             // delay the next one.
             ultimaGuia = agora;
-            c!.Json(new { type = "cam-controle", controles = mudar });
+            c!.Json(new { t = "cam-controle", temporarios = mudar });
         }
         JsonObject? Ctl(string nome) => ctls.OfType<JsonObject>().FirstOrDefault(x => (string?)x["nome"] == nome);
         void Soltar(string nome, int valor)

@@ -124,7 +124,7 @@ internal sealed partial class Camera
                     && listaDoPar is JsonArray lp && lp.Count > 0;
                 long agora = Environment.TickCount64;
                 if (querPedir) { semUsoDesde = 0; if (!pedido) Pedir(conexao!); }
-                else if (pedido) { if (semUsoDesde == 0) semUsoDesde = agora; else if (agora - semUsoDesde > 4000) { PararRecepcao(); conexao?.Json(new { type = "cam-parar" }); } }
+                else if (pedido) { if (semUsoDesde == 0) semUsoDesde = agora; else if (agora - semUsoDesde > 4000) { PararRecepcao(); conexao?.Json(new { t = "cam-parar" }); } }
                 // If no frame has arrived in 1.5 s, a waiting screen is shown so apps don't freeze
                 // on the last image.
                 if (emUso && agora - ultimoQuadroEm > 1500 && pulso % 3 == 0)
@@ -198,9 +198,9 @@ internal sealed partial class Camera
                 // A new request starts with no temporaries, since the peer's capture starts fresh.
                 temporarios.Clear();
                 c.Json(new {
-                    type = "cam-pedir", porta = ((IPEndPoint)s.LocalEndPoint!).Port,
+                    t = "cam-pedir", porta = ((IPEndPoint)s.LocalEndPoint!).Port,
                     chave = Convert.ToHexString(chave), camera = opcoes.Camera,
-                    captura = opcoes.Captura, qualidade = opcoes.QualidadeJpeg,
+                    formato = opcoes.Captura, qualidade = opcoes.QualidadeJpeg,
                     controles });
                 // pedido only becomes true after the request has been sent. On failure it stays
                 // false and the loop tries again.

@@ -227,7 +227,7 @@ internal sealed class Cofre(Motor m) {
         SslStream ssl = null;
         try
         {
-            (tcp, ssl, _, _) = m.Rede.Abrir(ip, par.Porta, "arquivo", par.Thumb);
+            (tcp, ssl, _, _) = m.Rede.Abrir(ip, par.Porta, "arquivo", par.Thumb, 4 * 1024 * 1024);
             tcp.ReceiveTimeout = tcp.SendTimeout = 60000;
 
             // cancelar de qualquer canto = derrubar a conexão (o Read aborta na hora)
@@ -473,4 +473,17 @@ internal sealed class Cofre(Motor m) {
         Fio.EscreverJson(ssl, new { t = "fim" });
         ssl.Flush();
     }
+}
+
+// Um item do cofre, meu ou do outro (nesse caso sem Caminho).
+internal sealed class ItemCofre {
+    public string Id { get; set; } = "";
+    public string Nome { get; set; } = "";
+    public string? Caminho { get; set; }
+    public bool Pasta { get; set; }
+    /// <summary>-1 enquanto a pasta é medida.</summary>
+    public long Tamanho { get; set; }
+    public int Arquivos { get; set; }
+    public long Em { get; set; }
+    public bool Existe { get; set; } = true;
 }

@@ -585,7 +585,7 @@ sealed class Motor
                 if (msg["x"] != null) ultimaEntrada = ((int)msg["x"]!, (int)msg["y"]!);
                 // Gesto solto na borda (o outro manda o flag): a janela reabre aqui, na tela onde o
                 // cursor entrou. Notificação sem gesto (a aba chegou sozinha): nada de janela.
-                if ((bool?)msg["gesto"] == true) PosicionarNaEntrada(dados);
+                if ((bool?)msg["pegar"] == true) PosicionarNaEntrada(dados);
                 else dados.AsObject().Remove("janela");
                 Aba.Abrir(dados);
                 c.Json(new { t = "aba-ok", id });

@@ -130,7 +130,7 @@ internal sealed partial class Parede {
             m.EmitirEstado();
         } catch (Exception e) {
             Ui.Log("papel de parede recebido falhou: " + e.Message);
-            c.Json(new { t = "parede-falhou", id, msg = e.Message });
+            c.Json(new { t = "parede-falhou", id, erro = e.Message });
             Ui.Enviar(new { t = "parede", estado = "falhou-aqui", id, titulo, msg = e.Message });
         }
     }

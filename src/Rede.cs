@@ -131,7 +131,7 @@ sealed class Rede : IReceptor
             {
                 Fio.EscreverJson(ssl, new { t = "aceito" });
                 tcp.SendTimeout = tcp.ReceiveTimeout = 0; // a partir daí só sai/chega por causa do usuário
-                Adotar(new Conexao(tcp, ssl, this, id, nome, euIniciei: false));
+                Adotar(new Conexao(tcp, ssl, this, id, nome, iniciadaPorMim: false));
                 // Nulling both hands ownership to the Conexao, so the finally block does not
                 // dispose a live link.
                 ssl = null; tcp = null!;
@@ -226,7 +226,7 @@ sealed class Rede : IReceptor
                     // After the handshake the control link waits for user input indefinitely, so
                     // timeouts are turned off.
                     tcp.SendTimeout = tcp.ReceiveTimeout = 0;
-                    Adotar(new Conexao(tcp, ssl, this, par.Id, par.Nome, euIniciei: true));
+                    Adotar(new Conexao(tcp, ssl, this, par.Id, par.Nome, iniciadaPorMim: true));
                     m.ParVistoEm(ip);
                     // The first address that answers wins; the rest are not tried this round.
                     break;

@@ -17,7 +17,7 @@ namespace Obviro.Motor;
 // O handshake do WebSocket é manual; os quadros ficam com
 // WebSocket.CreateFromStream. Escuta só no loopback, aceita só a origem
 // `chrome-extension://`.
-internal sealed class ChromeTabBridge
+internal sealed class Aba
 {
     public const int Porta = 47640;
     private const int MaxMensagem = 1 << 20;   // maior mensagem aceita
@@ -36,7 +36,7 @@ internal sealed class ChromeTabBridge
     private readonly List<Cliente> clientes = new();
     private readonly ConcurrentDictionary<int, Cliente> donoDaAba = new();
 
-    public ChromeTabBridge(Motor m) => motor = m;
+    public Aba(Motor m) => motor = m;
 
     public bool Conectada
     {
