@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 
 namespace Obviro.Motor;
@@ -60,6 +61,44 @@ internal sealed partial class Camera
             if (m <= 0) throw new IOException("a conexão da câmera fechou");
             y += m;
         }
+    }
+
+    private void LacoRecebe(Socket ouvinte, int geracao)
+    {
+        byte[] cab = new byte[4];
+        byte[] pacote = [];
+        Span<byte> nonce = stackalloc byte[12];
+        try
+        {
+            var s = ouvinte.Accept();
+            s.ReceiveBufferSize = 1024 * 1024;
+            lock (trava)
+            {
+                if (geracao != geracaoRecebe) { s.Dispose(); return; }
+                recebe = s;
+            }
+            while (geracao == geracaoRecebe)
+            {
+                //- [tamanho][sequência][tag][cifrado], como o LacoEnvio monta
+                Ler(s, cab, 4);
+                int tam = BinaryPrimitives.ReadInt32LittleEndian(cab);
+                if (pacote.Length < tam) pacote = new byte[tam + 64 * 1024];
+                Ler(s, pacote, tam);
+                var c = cifraRecebe;
+                if (c == null) break;
+                nonce.Clear();
+                pacote.AsSpan(0, 8).CopyTo(nonce[4..]);
+                //- um quadro novo por pacote: o anterior pode estar com o LacoProcessa
+                byte[] plano = new byte[tam - 24];
+                try { c.Decrypt(nonce, pacote.AsSpan(24, plano.Length), pacote.AsSpan(8, 16), plano); }
+                catch (CryptographicException) { continue; }
+                lock (jpegChegou) { jpegNovo = plano; jpegTam = plano.Length; }
+                jpegChegou.Set();
+                quadrosRecebidos++;
+                ultimoQuadroEm = Environment.TickCount64;
+            }
+        }
+        catch (Exception ex) { if (geracao == geracaoRecebe) Ui.Log("câmera (recebe): " + ex.Message); }
     }
 
     //- ---- processa pela placa ----
