@@ -339,7 +339,7 @@ sealed class Motor
             diagMeu = Diag.Foto();
             // Se há par, o "tempo do mouse" que vale é o daqui menos metade da
             // latência de ida e volta. Sem conexão fica o daqui.
-            var ecoM = (diagMeu.GetType().GetProperty("ecoMediaMs")?.GetValue(diagMeu) as double?);
+            var ecoM = (diagMeu.GetType().GetProperty("ecoMedioMs")?.GetValue(diagMeu) as double?);
             // Example: a local mouse time of 3.0 ms with a 4.0 ms round trip gives 3.0 − 2.0 = 1.0
             // ms. The floor of 0.05 keeps a latency larger than the local time from producing zero
             // or a negative value. A negative LatenciaMs means no measurement yet, so the local

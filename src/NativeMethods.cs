@@ -64,6 +64,7 @@ internal static class NativeMethods {
     /// The high bit of the result is set while the key is down.
     /// </summary>
     [DllImport("user32.dll")] public static extern short GetAsyncKeyState(int vKey);
+    [DllImport("user32.dll")] public static extern nint GetForegroundWindow();
 
     [DllImport("user32.dll", SetLastError = true)] public static extern bool AddClipboardFormatListener(nint hwnd);
     [DllImport("user32.dll")] public static extern uint GetClipboardSequenceNumber();
