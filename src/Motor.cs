@@ -633,6 +633,7 @@ sealed class Motor
                     lock (trava) Cfg.Ajustes.ReceberSom = false;
                     SalvarConfig();
                     Som.PararRecepcao();
+                    c.Json(new { t = "som-parar" });
                 }
                 Som.IniciarEnvio((string)c.Ip, (int)msg["porta"]!, (string)msg["chave"]!,
                     (bool?)msg["silenciar"] ?? true, (bool?)msg["hd"] ?? false, (string?)msg["saida2"]);

@@ -48,7 +48,7 @@ internal static class Ui
         // Serializing with the runtime type writes the fields of anonymous and derived events, not
         // just those of object.
         try { b = JsonSerializer.SerializeToUtf8Bytes(evento, evento.GetType(), Json); }
-        catch (Exception e) { b = JsonSerializer.SerializeToUtf8Bytes(new { tipo = "log", mensagem = "evento invalido: " + e.Message }); }
+        catch (Exception e) { b = JsonSerializer.SerializeToUtf8Bytes(new { t = "log", mensagem = "evento invalido: " + e.Message }); }
         // TryAdd without a timeout drops the event when 4096 lines are already waiting, rather
         // than blocking the caller.
         fila.TryAdd(b);
@@ -84,6 +84,6 @@ internal static class Ui
         if (arquivoLog != null)
             try { lock (travaLog) File.AppendAllText(arquivoLog, DateTime.Now.ToString("yyyy-MM-dd ") + linha + Environment.NewLine); }
             catch { }
-        Enviar(new { tipo = "log", mensagem = msg });
+        Enviar(new { t = "log", mensagem = msg });
     }
 }
