@@ -52,11 +52,13 @@ sealed class AreaTransferencia
     {
         var itens = Ler(dados);
         if (itens == null) { Ui.Log("area: quadro recusado"); return; }
+        if (!m.Cfg.Ajustes.Clipboard) return;
         foreach (var (nome, corpo) in itens)
         {
             if (nome != "texto") continue;
             var texto = Encoding.UTF8.GetString(corpo);
-            m.NaPrincipal(() => Colocar(texto));
+            if (m.Op.SemClipboard) Ui.Log($"area (simulado): texto de {texto.Length} caracteres");
+            else m.NaPrincipal(() => Colocar(texto));
         }
     }
 

@@ -206,10 +206,10 @@ sealed class Entrada
         uint tam = 64;
         int cab = 8 + 2 * IntPtr.Size; // RAWINPUTHEADER: dwType, dwSize, hDevice, wParam
         if (N.GetRawInputData(l, N.RID_INPUT, b, ref tam, (uint)cab) == uint.MaxValue) return;
-        // sem aparelho é injetado (SendInput)
-        if (*(uint*)b != N.RIM_TYPEMOUSE || *(nint*)(b + 8) == 0) return;
         // RAWMOUSE: usFlags em 0, lLastX em 12, lLastY em 16
         byte* r = b + cab;
+        // sem aparelho e absoluto é o nosso SendInput (InjetarMover); o touchpad vem sem aparelho, mas relativo
+        if (*(uint*)b != N.RIM_TYPEMOUSE || *(nint*)(b + 8) == 0 && (*(ushort*)r & N.MOUSE_MOVE_ABSOLUTE) != 0) return;
         int mx = *(int*)(r + 12), my = *(int*)(r + 16);
         if ((*(ushort*)r & N.MOUSE_MOVE_ABSOLUTE) != 0)
         {

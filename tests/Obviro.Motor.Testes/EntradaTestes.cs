@@ -18,6 +18,13 @@ public class EntradaTestes
         Assert.Equal((0, 400), (entrada!.Value.X - 1920, entrada.Value.Y - 100));
 
         Assert.Equal((1919, 500, true), Entrada.Andar(la, elos, 1925, 500, -10, 0));
+
+        // embaixo, centrada, como o Motor.Padrao propõe: desce pela borda de baixo e sobe de volta
+        var abaixo = Entrada.Postas(Dele, 320, 1080);
+        var elosAbaixo = Entrada.Elos(Aqui, abaixo, null);
+        Assert.Equal(("A", "B"), (elosAbaixo.Single().Aqui.Nome, elosAbaixo.Single().La.Nome));
+        Assert.Equal((1000, 1080), Entrada.Atravessar(elosAbaixo, true, 1000, 1079, 2, 5));
+        Assert.Equal((1000, 1079, true), Entrada.Andar(abaixo, elosAbaixo, 1000, 1082, 0, -10));
     }
 
     [Fact]
