@@ -112,8 +112,9 @@ internal sealed partial class Camera(Motor m)
                 seqEnvio = 0;
                 var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)
                     { NoDelay = true, SendBufferSize = 1024 * 1024 };
-                s.Connect(new IPEndPoint(IPAddress.Parse(c.Ip), porta));
+                // Guardado antes de conectar: uma falha o fecha em PararEnvioSemTrava.
                 envio = s;
+                s.Connect(new IPEndPoint(IPAddress.Parse(c.Ip), porta));
                 captura = new Webcam.Captura(id, AoQuadro, formato);
                 // The saved originals belong to the old session and would point to settings of a
                 // different capture.

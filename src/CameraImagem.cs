@@ -149,7 +149,7 @@ internal static class CameraImagem
             float k = A / 1080f;
             using Font f1 = new("Segoe UI Semibold", 44 * k, GraphicsUnit.Pixel), f2 = new("Segoe UI", 28 * k, GraphicsUnit.Pixel);
             using SolidBrush b1 = new(Color.FromArgb(236, 238, 243)), b2 = new(Color.FromArgb(166, 169, 184));
-            StringFormat fmt = new() { Alignment = StringAlignment.Center };
+            using StringFormat fmt = new() { Alignment = StringAlignment.Center };
             g.DrawString(titulo, f1, b1, new RectangleF(0, A / 2f - 60 * k, L, 70 * k), fmt);
             g.DrawString(detalhe, f2, b2, new RectangleF(0, A / 2f + 20 * k, L, 50 * k), fmt);
         }

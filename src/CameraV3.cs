@@ -91,7 +91,8 @@ internal sealed partial class Camera
                         Ui.Log($"câmera virtual: refeita para {altura}p");
                     }
                     //- registrada no Windows, ela aparece na lista dos apps como webcam
-                    if (dona && virtual_ == null && (pulso % 25 == 1 || alturaCriada != altura)
+                    //- nem durante um registro ou remoção: o Windows ainda responde "ok" enquanto tira
+                    if (dona && virtual_ == null && registrando == null && (pulso % 25 == 1 || alturaCriada != altura)
                         && CameraVirtual.SituacaoDoRegistro() == "ok")
                     {
                         alturaCriada = altura;
@@ -111,7 +112,8 @@ internal sealed partial class Camera
                     }
                 }
                 int l = 0, a = 0;
-                bool emUso = virtual_ != null && virtual_.EmUso(out l, out a);
+                bool emUso;
+                lock (trava) emUso = virtual_ != null && virtual_.EmUso(out l, out a);
                 if (!emUso)
                 {
                     // When no app is using the camera, the output is held at most 1080p.

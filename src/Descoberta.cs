@@ -237,15 +237,17 @@ namespace Obviro.Motor
                     // among its announced ips, preferring wired then wireless on a subnet shared
                     // with one of my interfaces, else keep the UDP source.
                     novo.Ip = MelhorIp(novo);   // ES-017: corrige o possível mau-trato do anúncio
-                    // Only a new peer or a changed Ip, Nome or ParDele triggers a state emit; a
-                    // refreshed timestamp alone does not.
-                    bool chegou = !vistos.TryGetValue(id, out var antigo)
-                               || antigo.Ip != novo.Ip || antigo.Nome != novo.Nome || antigo.ParDele != novo.ParDele;
+                    vistos.TryGetValue(id, out var antigo);
 
                     // não desce de IP por causa do mesmo pacote em outra rota
                     if (antigo != null && antigo.Ip != novo.Ip && Prioridade(antigo.Ip) < Prioridade(novo.Ip)
                         && Environment.TickCount64 - antigo.Quando < 4000)
                         novo.Ip = antigo.Ip;
+
+                    // Only a new peer or a changed Ip, Nome or ParDele triggers a state emit; a
+                    // refreshed timestamp alone does not.
+                    bool chegou = antigo == null
+                               || antigo.Ip != novo.Ip || antigo.Nome != novo.Nome || antigo.ParDele != novo.ParDele;
 
                     // Pares antigos nao mandam "ips": segura o que ja sabiamos.
                     novo.Ips = novo.Ips.Count > 0 ? novo.Ips : antigo?.Ips ?? new();

@@ -15,7 +15,7 @@ static class Diag
     static readonly object trava = new object();
     static long inicio = Stopwatch.GetTimestamp();
     static readonly Process proc = Process.GetCurrentProcess();
-    static TimeSpan cpuAntes = TimeSpan.Zero;
+    static TimeSpan cpuAntes = proc.TotalProcessorTime;
     static readonly int[] gcAntes = new int[3];
 
     // Movimentos do dono

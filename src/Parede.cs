@@ -139,7 +139,7 @@ internal sealed partial class Parede {
 
     static readonly Dictionary<string, int> Posicoes = new() {
         ["centralizar"] = 0, ["lado-a-lado"] = 1, ["esticar"] = 2, ["ajustar"] = 3,
-        ["preencher"] = 4, ["estender"] = 4
+        ["preencher"] = 4, ["estender"] = 5
     };
     /// <summary>
     /// Example: "#112233" gives R=0x11, V=0x22, B=0x33, returned as 0x00332211. A wrong length, a
@@ -156,8 +156,8 @@ internal sealed partial class Parede {
     }
 
     void Aplicar(string arquivo, string? ajuste, string? cor) {
-        // A missing or unknown fit falls back to 4, the same as "preencher"; "estender" also maps
-        // to 4.
+        // A missing or unknown fit falls back to 4, the same as "preencher"; "estender" is the
+        // span across all monitors, 5.
         var pos = Posicoes.TryGetValue(ajuste ?? "", out var p) ? p : 4;
         if (m.Op.SemParede) {
             Ui.Log($"papel de parede (simulado): {Path.GetFileName(arquivo)} posicao {pos}");

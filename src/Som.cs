@@ -196,10 +196,12 @@ internal sealed class Som
             try
             {
                 // When no output has been opened yet, nothing is reopened. AbrirSaida needs the
-                // sender's rate, which comes only with the first packet.
-                if (m.Op.SemEntrada || saida is null) continue;
+                // sender's rate, which is kept only once the first packet opened it. A reopen that
+                // failed leaves no output, and is tried again here.
+                if (m.Op.SemEntrada || taxaDoOutro == 0) continue;
                 using var en = new MMDeviceEnumerator();
-                if (en.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia).ID != idSaida)
+                using var padrao = en.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+                if (padrao.ID != idSaida)
                     lock (trava)
                         if (udpRecebe == dono && taxaDoOutro > 0) AbrirSaida(taxaDoOutro);
             }
@@ -253,17 +255,18 @@ internal sealed class Som
 
                 // The first packet, or a change in the sender's rate, reopens the output (or
                 // reconfigures the ring in no-input mode). This runs under the lock, because the
-                // watcher thread reopens the output too.
+                // watcher thread reopens the output too. The rate is kept only once the output
+                // opened, so a failed open is tried again with the next packet.
                 if (taxa != taxaDoOutro)
                     lock (trava)
                     {
-                        taxaDoOutro = taxa;
                         if (m.Op.SemEntrada)
                         {
                             anel ??= new Anel();
                             anel.Configurar(taxa);
                         }
                         else AbrirSaida(taxa);
+                        taxaDoOutro = taxa;
                     }
 
                 // Writing the frames happens outside the lock. anel is read once here and may be
@@ -374,7 +377,7 @@ internal sealed class Som
                 try
                 {
                     using var en = new MMDeviceEnumerator();
-                    var dev = en.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+                    using var dev = en.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
                     if (dev.ID != idCaptura)
                     {
                         // a captura HD não depende do aparelho padrão
@@ -405,6 +408,7 @@ internal sealed class Som
             var modo = saidaLocal == padrao.ID ? "padrao" : saidaLocal;
             if (modo == "padrao")
             {
+                padrao.Dispose();
                 FecharEco();
                 Dessilenciar();
                 erroEco = null;
@@ -413,6 +417,8 @@ internal sealed class Som
             // The default device is muted for both "nenhuma" and a chosen second output. Silenciar
             // does nothing if that same device is already muted.
             Silenciar(padrao);
+            // Só o aparelho que ficou guardado como silenciado continua aberto.
+            if (!ReferenceEquals(dispositivoSilenciado, padrao)) padrao.Dispose();
             if (modo == "nenhuma")
             {
                 FecharEco();
@@ -433,6 +439,7 @@ internal sealed class Som
             if (dev.State != DeviceState.Active)
             {
                 erroEco = dev.FriendlyName + " está desconectado.";
+                dev.Dispose();
                 return;
             }
             AbrirEco(dev);

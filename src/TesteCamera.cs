@@ -127,7 +127,7 @@ internal static class TesteCamera
                     // or more alias and read as shorter.
                     if (atraso < 0) atraso += 200;
                     // Hundredths times 10 gives milliseconds.
-                    atrasos.Add(atraso * 10);
+                    lock (atrasos) atrasos.Add(atraso * 10);
                 }
             }, "");
             nomeLido = captura.Nome;
@@ -136,8 +136,10 @@ internal static class TesteCamera
             Thread.Sleep(4000);
             double segundos = t.Elapsed.TotalSeconds;
             Console.WriteLine($"lido: {nomeLido}, {usado?.L}x{usado?.A} {usado?.Nome}, {recebidos} quadros em {segundos:0.0} s ({recebidos / segundos:0.0} q/s), {certos} com o padrao certo, {escritos} escritos");
-            if (atrasos.Count > 0)
-                Console.WriteLine($"atraso camera virtual -> programa: mediana {Mediana(atrasos):0} ms");
+            // A captura ainda chega enquanto a mediana ordena a lista.
+            lock (atrasos)
+                if (atrasos.Count > 0)
+                    Console.WriteLine($"atraso camera virtual -> programa: mediana {Mediana(atrasos):0} ms");
         }
         catch (Exception ex)
         {
@@ -210,8 +212,9 @@ internal static class TesteCamera
             finally
             {
                 // Stops the generator on every exit from the capture block, including exceptions,
-                // before the camera is disposed.
+                // and waits for it before the camera is disposed.
                 parar = true;
+                gerador.Join(500);
             }
         }
         catch (Exception ex)
