@@ -93,8 +93,8 @@ internal static class CameraImagem
         return saida;
     }
 
-    /// NV12 → JPEG do preview: a MESMA imagem processada que vai pro aiortc
-    /// (NoImpacto: preview e transmitido precisam bater). Luma pela média de uma grade 3×3 do bloco
+    /// NV12 → JPEG do preview: a MESMA imagem processada que vai para a câmera virtual
+    /// (preview e transmitido precisam bater). Luma pela média de uma grade 3×3 do bloco
     /// + chroma do par 2×2 mais próximo, paralelo por linhas.
     public static byte[] Previa(byte[] nv12, int L, int A, int largura)
     {

@@ -273,7 +273,7 @@ internal sealed class CameraLuz
                 int nb = (int)(bb * f + 0.5f);
 
                 // Limite de canal: luz colorida não satura em 255 —
-                // o que estoura proporcional, e a matiz fica (card 249)
+                // o que estoura proporcional, e a matiz fica
                 int top = nr > ng ? (nr > nb ? nr : nb) : (ng > nb ? ng : nb);
                 // Scaling all three channels by 255/top keeps their ratios. For example,
                 // 300/200/100 becomes 255/170/85.

@@ -57,7 +57,7 @@ namespace Obviro.Motor
         }
 
         /// <summary>Os IPs desta máquina, marcados <c>cabo</c> ou <c>wifi</c>. Outras placas, virtuais e
-        /// APIPA (169.254.*) ficam de fora. ES-017.</summary>
+        /// APIPA (169.254.*) ficam de fora.</summary>
         public static List<(string Ip, string Tipo, IPAddress Mascara)> MinhasPlacas()
         {
             var r = new List<(string, string, IPAddress)>();
@@ -122,7 +122,7 @@ namespace Obviro.Motor
         /// <summary>
         /// Melhor IP para falar com este par: o do cabo se estiver na mesma rede que algum dos meus,
         /// depois wifi, senão o IP de onde o UDP chegou.
-        /// Pares antigos que ainda nao mandam <c>ips</c> caem em <c>Ip</c>, como sempre foi. ES-017.
+        /// Pares antigos que ainda nao mandam <c>ips</c> caem em <c>Ip</c>, como sempre foi.
         /// </summary>
         public static string MelhorIp(Visto v)
         {
@@ -135,7 +135,7 @@ namespace Obviro.Motor
             return v.Ip;
         }
 
-        /// <summary>O tipo ("cabo"/"wifi") do IP escolhido, entre os que o par anunciou. ES-017.</summary>
+        /// <summary>O tipo ("cabo"/"wifi") do IP escolhido, entre os que o par anunciou.</summary>
         public static string TipoDoIp(Visto v, string ip) =>
             v?.Ips.FirstOrDefault(p => p.Ip == ip)?.Tipo;
 
@@ -236,7 +236,7 @@ namespace Obviro.Motor
                     // The sender's address alone may be a route the peer never meant; re-pick
                     // among its announced ips, preferring wired then wireless on a subnet shared
                     // with one of my interfaces, else keep the UDP source.
-                    novo.Ip = MelhorIp(novo);   // ES-017: corrige o possível mau-trato do anúncio
+                    novo.Ip = MelhorIp(novo);   // corrige o possível mau-trato do anúncio
                     vistos.TryGetValue(id, out var antigo);
 
                     // não desce de IP por causa do mesmo pacote em outra rota

@@ -134,7 +134,7 @@ internal sealed class Equalizador(ISampleProvider fonte, Func<EqAjustes> atual) 
         return [b0 / a0, b1 / a0, b2 / a0, a1 / a0, a2 / a0];
     }
 
-    //`Obviro-app.exe -equalizador`: resposta em frequência em onze pontos (JSON)
+    //`Obviro.Motor.exe --teste-eq`: resposta em frequência em onze pontos (JSON)
     public static int Testar()
     {
         var perfis = new (string nome, EqAjustes eq)[]
