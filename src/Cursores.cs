@@ -29,7 +29,7 @@ static class Cursores
     {
         // This reloads every system cursor from the current theme, which also undoes the 14
         // replacements.
-        N.SystemParametersInfo(0x0057, 0, 0, 0); // SPI_SETCURSORS: recarrega os do tema
+        N.SystemParametersInfo(N.SPI_SETCURSORS, 0, 0, 0); // recarrega os do tema
         escondido = false;
     }
 

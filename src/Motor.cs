@@ -1129,9 +1129,9 @@ sealed class Motor
                     var c = Rede.Controle;
                     if (c == null) break;
                     var itens = new List<(string, byte[])> { ("texto", System.Text.Encoding.UTF8.GetBytes((string?)cmd["texto"] ?? "")) };
-                    // Sends the test text on volume channel 6 in the same format the clipboard
+                    // Sends the test text on the clipboard channel in the same format the clipboard
                     // builds.
-                    c.Volume((byte)6, AreaTransferencia.Montar(itens));
+                    c.Volume(Conexao.T_CLIP, AreaTransferencia.Montar(itens));
                     break;
                 }
 

@@ -55,7 +55,7 @@ internal sealed partial class Parede {
         BinaryPrimitives.WriteInt32LittleEndian(corpo, cab.Length);
         cab.CopyTo(corpo, 4);
         img.CopyTo(corpo, 4 + cab.Length);
-        c.Volume(12, corpo);
+        c.Volume(Conexao.T_PAREDE, corpo);
         Ui.Log($"papel de parede: mandando {id} ({img.Length / 1024} KB)");
         Ui.Enviar(new { t = "parede", estado = "enviando", id, tamanho = img.Length });
     }
