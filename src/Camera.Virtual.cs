@@ -137,7 +137,7 @@ internal sealed partial class Camera
                 {
                     // The count covers 5 passes, about one second, so it already equals frames per
                     // second.
-                    Fps = Math.Round(quadrosRecebidos / 1.0, 1);
+                    Fps = quadrosRecebidos;
                     quadrosRecebidos = 0;
                     //- atualiza a tela só quando o que aparece mudou, ou com a
                     //- recepção ligada (ali a FPS e o rosto mudam o tempo todo)

@@ -114,11 +114,10 @@ internal sealed class CameraIA : IDisposable
         var mov = agora / 1000.0;
         double[] v = [bruto.X, bruto.Y, bruto.W, bruto.H, bruto.OlhoE.X, bruto.OlhoE.Y, bruto.OlhoD.X, bruto.OlhoD.Y,
             bruto.Nariz.X, bruto.Nariz.Y, bruto.BocaE.X, bruto.BocaE.Y, bruto.BocaD.X, bruto.BocaD.Y];
-        // s and v are the same array, so the filtered values overwrite the raw ones in place.
-        var s = v;
-        for (var i = 0; i < s.Length; i++) s[i] = filtros[i].Filtrar(s[i], mov, bruto.W / 100);
-        ultimo = new Rosto(s[0], s[1], s[2], s[3], new Ponto(s[4], s[5]), new Ponto(s[6], s[7]),
-            new Ponto(s[8], s[9]), new Ponto(s[10], s[11]), new Ponto(s[12], s[13]), 1) { Pontos = pontos };
+        // The filtered values overwrite the raw ones in place.
+        for (var i = 0; i < v.Length; i++) v[i] = filtros[i].Filtrar(v[i], mov, bruto.W / 100);
+        ultimo = new Rosto(v[0], v[1], v[2], v[3], new Ponto(v[4], v[5]), new Ponto(v[6], v[7]),
+            new Ponto(v[8], v[9]), new Ponto(v[10], v[11]), new Ponto(v[12], v[13]), 1) { Pontos = pontos };
         ultimoEm = agora;
         return ultimo;
     }

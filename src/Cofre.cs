@@ -417,7 +417,6 @@ internal sealed class Cofre(Motor m) {
         ItemCofre item;
         lock (trava) item = meus.Find(i => i.Id == id);
         if (item?.Caminho == null) { Fio.EscreverJson(ssl, new { t = "erro", msg = "Esse arquivo saiu da área de transferência." }); return; }
-        var sair = CancellationToken.None;
 
         if (!item.Pasta)
         {
@@ -432,7 +431,7 @@ internal sealed class Cofre(Motor m) {
                 // throws and the receiver sees a short stream.
                 long tamanho = arq.Length;   // o tamanho que VALE é o que está no disco agora
                 Fio.EscreverJson(ssl, new { t = "arquivo", nome = item.Nome, tamanho });
-                Copiar(arq, ssl, tamanho, null, sair);
+                Copiar(arq, ssl, tamanho, null, CancellationToken.None);
                 ssl.Flush();
             }
             return;
@@ -466,7 +465,7 @@ internal sealed class Cofre(Motor m) {
                     // receiver's entry list in step, and it gets an empty file.
                     long n = arq != null ? arq.Length : 0;
                     Fio.EscreverJson(ssl, new { t = "e", c = rel, n });
-                    if (arq != null) Copiar(arq, ssl, n, null, sair);
+                    if (arq != null) Copiar(arq, ssl, n, null, CancellationToken.None);
                 }
             }
         }

@@ -635,7 +635,7 @@ sealed class Motor
                     Som.PararRecepcao();
                     c.Json(new { t = "som-parar" });
                 }
-                Som.IniciarEnvio((string)c.Ip, (int)msg["porta"]!, (string)msg["chave"]!,
+                Som.IniciarEnvio(c.Ip, (int)msg["porta"]!, (string)msg["chave"]!,
                     (bool?)msg["silenciar"] ?? true, (bool?)msg["hd"] ?? false, (string?)msg["saida2"]);
                 // Devolve o Info para o outro atualizar o estado.
                 c.Json(new { t = "som-info", info = Som.Info() });

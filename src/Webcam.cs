@@ -388,8 +388,7 @@ internal static class Webcam
         foreach (var t in todos) if (t.ativ != ativ) Marshal.ReleaseComObject(t.ativ);
         if (ativ == null) throw new InvalidOperationException("nenhuma câmera neste computador");
 
-        var iid = IID_IMFMediaSource;
-        ativ.ActivateObject(iid, out var fonte);
+        ativ.ActivateObject(IID_IMFMediaSource, out var fonte);
         return (ativ, fonte, identidade, nome);
     }
 
