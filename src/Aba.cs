@@ -168,7 +168,7 @@ internal sealed class Aba
 
     private void Ouvir()
     {
-        var ouviuNoAr = false;
+        var jaAvisou = false;
         while (!parado)
         {
             TcpListener? l = null;
@@ -179,7 +179,7 @@ internal sealed class Aba
                 l = new TcpListener(IPAddress.Loopback, Porta) { ExclusiveAddressUse = true };
                 l.Start();
                 ouvinte = l;
-                ouviuNoAr = false;
+                jaAvisou = false;
                 while (!parado)
                 {
                     // Parar stops the listener, which makes this call throw. The catch then sees
@@ -192,10 +192,10 @@ internal sealed class Aba
             {
                 try { l?.Stop(); } catch { }
                 if (parado) break;
-                // Only the first failure of a streak is logged. ouviuNoAr is reset after each
+                // Only the first failure of a streak is logged. jaAvisou is reset after each
                 // successful Start.
-                if (!ouviuNoAr) Ui.Log($"aba do Chrome: porta {Porta} indisponivel ({e.Message}); tentando de novo a cada 15 s");
-                ouviuNoAr = true;
+                if (!jaAvisou) Ui.Log($"aba do Chrome: porta {Porta} indisponivel ({e.Message}); tentando de novo a cada 15 s");
+                jaAvisou = true;
                 Thread.Sleep(15000);
             }
         }

@@ -36,7 +36,7 @@ internal sealed class Cofre(Motor m) {
     // ---- o que EU compartilho ----
     public void Adicionar(IEnumerable<string> caminhos)
     {
-        var mediram = new List<ItemCofre>();
+        var paraMedir = new List<ItemCofre>();
         lock (trava)
         {
             foreach (var caminho in caminhos)
@@ -55,7 +55,7 @@ internal sealed class Cofre(Motor m) {
                     // Tamanho = -1 marks a folder whose size is still being measured in the
                     // background.
                     item = new ItemCofre { Nome = new DirectoryInfo(cheio).Name, Caminho = cheio, Pasta = true, Tamanho = -1 };
-                    mediram.Add(item);                     // calcula o tamanho por trás
+                    paraMedir.Add(item);                   // calcula o tamanho por trás
                 }
                 else continue;
                 item.Id = Convert.ToHexString(RandomNumberGenerator.GetBytes(8));
@@ -65,7 +65,7 @@ internal sealed class Cofre(Motor m) {
             Disco.Gravar(arqMeus, meus);
         }
         Publicar();
-        foreach (var pasta in mediram)
+        foreach (var pasta in paraMedir)
             Task.Run(() =>
             {
                 var (bytes, n) = Medir(pasta.Caminho);
@@ -190,16 +190,16 @@ internal sealed class Cofre(Motor m) {
             emCurso[id] = cts;
         }
         var controle = m.Rede.Controle;
-        var paraMim = m.Cfg.Par;
+        var par = m.Cfg.Par;
         // The entry was already added to emCurso above, so this early exit calls Terminar to clear
         // it.
-        if (controle == null || paraMim == null)
+        if (controle == null || par == null)
         {
             Terminar(id, "erro", null, "O outro computador está desconectado.");
             return;
         }
         Emitir();
-        new Thread(() => BaixarAgora(item, controle.Ip, paraMim, cts.Token))
+        new Thread(() => BaixarAgora(item, controle.Ip, par, cts.Token))
         { IsBackground = true, Name = "baixar" }.Start();
     }
 
@@ -332,7 +332,7 @@ internal sealed class Cofre(Motor m) {
 
     sealed class Progresso(string id, long total)
     {
-        string aos = id;
+        string idDoItem = id;
         public long Recebido, Total = total;
         readonly Stopwatch relogio = Stopwatch.StartNew();
         /// <summary>
@@ -351,7 +351,7 @@ internal sealed class Cofre(Motor m) {
         public void Avisar()
         {
             var s = Math.Max(relogio.Elapsed.TotalSeconds, 0.001);
-            Ui.Enviar(new { t = "transferencia", id = aos, estado = "baixando", bytes = Recebido, total = Total, bps = (long)(Recebido / s) });
+            Ui.Enviar(new { t = "transferencia", id = idDoItem, estado = "baixando", bytes = Recebido, total = Total, bps = (long)(Recebido / s) });
         }
         public double Segundos => relogio.Elapsed.TotalSeconds;
     }

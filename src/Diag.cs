@@ -77,13 +77,13 @@ static class Diag
         // updated outside the lock.
         inicio = agora;
 
-        double ecoN0, ecoMax0;
+        double ecoMedio0, ecoMax0;
         int n;
         lock (trava)
         {
             // -1 marks "no echo samples" and is turned into null below, so a true 0 ms average is
             // not lost.
-            ecoN0 = ecoN > 0 ? ecoSoma / ecoN : -1;
+            ecoMedio0 = ecoN > 0 ? ecoSoma / ecoN : -1;
             ecoMax0 = ecoMax;
             n = ecoN;
             ecoSoma = ecoMax = 0;
@@ -122,7 +122,7 @@ static class Diag
             injetarMaxMs = Math.Round(Ms(Interlocked.Exchange(ref InjecaoMaxTicks, 0)), 2),
             filaMaxMs = Math.Round(Ms(Interlocked.Exchange(ref FilaMaxTicks, 0)), 2),
             ecoAmostras = n,
-            ecoMedioMs = ecoN0 >= 0 ? (double?)Math.Round(ecoN0, 2) : null,
+            ecoMedioMs = ecoMedio0 >= 0 ? (double?)Math.Round(ecoMedio0, 2) : null,
             ecoMaxMs = n > 0 ? (double?)Math.Round(ecoMax0, 2) : null,
             ecoRttMaxMs = Math.Round(Interlocked.Exchange(ref RttMax, 0), 2),
             cpuPct = Math.Round(cpuPct, 1),

@@ -410,8 +410,8 @@ sealed class Motor
     /// em arrasto, manda a aba junto com o ponto.</summary>
     void ArrastouParaFora(int x, int y)
     {
-        var atrasPlaca = GetForegroundWindow();
-        if (Aba.JanelaDoChrome(atrasPlaca) && Aba.EmArrasto(atrasPlaca))
+        var emFoco = GetForegroundWindow();
+        if (Aba.JanelaDoChrome(emFoco) && Aba.EmArrasto(emFoco))
         {
             AbaArrastada(x, y);
         }
@@ -473,7 +473,7 @@ sealed class Motor
     {
         // True when any remote screen, shifted by (dx, dy), overlaps any local screen; rectangles
         // that only touch edges do not count as overlapping.
-        bool so(int dx, int dy) => deles.Any(d => meus.Any(m =>
+        bool sobrepoe(int dx, int dy) => deles.Any(d => meus.Any(m =>
             d.X + dx < m.X + m.W && d.X + dx + d.W > m.X && d.Y + dy < m.Y + m.H && d.Y + dy + d.H > m.Y));
         var mp = meus.FirstOrDefault(t => t.Primaria) ?? meus[0];
         var dp = deles.FirstOrDefault(t => t.Primaria) ?? deles[0];
@@ -487,7 +487,7 @@ sealed class Motor
             int dy = mp.Y + mp.H - dp.Y;
             // Em = 1 is older than any panel Unix-ms stamp, so any real user edit from either side
             // overrides this default.
-            if (!so(dx, dy)) return new Layout { Dx = dx, Dy = dy, Em = 1 };
+            if (!sobrepoe(dx, dy)) return new Layout { Dx = dx, Dy = dy, Em = 1 };
         }
         int toda = meus.Max(t => t.X + t.W);
         // Fallback: the remote screens start at the right edge of the rightmost local screen, with
@@ -511,7 +511,7 @@ sealed class Motor
                     && typeof(Motor).Assembly.GetName().Version is { } mv && vd > mv)
                     Ui.Enviar(new { t = "versao-do-outro", versao = vd.ToString(3) });
                 AtualizarNomeDoPar(nomeDoPar);
-                var layOs = msg["layout"] == null ? null
+                var layDoPar = msg["layout"] == null ? null
                     : System.Text.Json.JsonSerializer.Deserialize<Layout>(msg["layout"]!, Ui.Json);
                 lock (trava)
                 {
@@ -520,21 +520,21 @@ sealed class Motor
                     // newer; Em is a Unix-millisecond stamp when set from the panel, so the later
                     // edit on either side prevails. It is stored negated because the other side's
                     // offset is measured from its own screens.
-                    if (layOs != null && (minha == null || layOs.Em > minha.Em))
+                    if (layDoPar != null && (minha == null || layDoPar.Em > minha.Em))
                     {
                         // Disabled edges are written "local|remote", so they are inverted along
                         // with the offset to keep each name on the correct side.
-                        Cfg.Layout = new Layout { Dx = -layOs.Dx, Dy = -layOs.Dy, Em = layOs.Em, Desligadas = Layout.Inverter(layOs.Desligadas) };
+                        Cfg.Layout = new Layout { Dx = -layDoPar.Dx, Dy = -layDoPar.Dy, Em = layDoPar.Em, Desligadas = Layout.Inverter(layDoPar.Desligadas) };
                     }
                     // Na 1ª conexão sem nenhum dos dois lados ter layout, quem tem mais área de tela propõe o arranjo.
-                    else if (minha == null && layOs == null && telasDoPar?.Length > 0)
+                    else if (minha == null && layDoPar == null && telasDoPar?.Length > 0)
                     {
                         long area = Area(Entrada.Telas);
-                        long aout = (long?)msg["area"] ?? 0;
+                        long areaDoPar = (long?)msg["area"] ?? 0;
                         // Ties in screen area are broken by comparing ids ordinally, so exactly
                         // one side proposes the layout and sends it; the other adopts it through
                         // the "layout" case below.
-                        if (area > aout || (area == aout && string.CompareOrdinal(Cfg.Id, c.ParId) < 0))
+                        if (area > areaDoPar || (area == areaDoPar && string.CompareOrdinal(Cfg.Id, c.ParId) < 0))
                         {
                             Cfg.Layout = Padrao(Entrada.Telas, telasDoPar);
                             c.Json(new { t = "layout", dx = Cfg.Layout.Dx, dy = Cfg.Layout.Dy, em = Cfg.Layout.Em, desligadas = Cfg.Layout.Desligadas });
@@ -728,23 +728,23 @@ sealed class Motor
 
         if (cmd["ligada"] is { } lg) ca.Ligada = (bool)lg;
         if (cmd["camera"] is { } cc) ca.Camera = (string?)cc ?? "";
-        double NMaxLocal(string k, double atual, double min, double max)
+        double Numero(string k, double atual, double min, double max)
         {
             if (cmd[k] is not { } v) return atual;
             return Math.Clamp((double)v, min, max);
         }
-        ca.Zoom = NMaxLocal("zoom", ca.Zoom, 1, 4);
-        ca.PanX = NMaxLocal("panX", ca.PanX, -1, 1);
-        ca.PanY = NMaxLocal("panY", ca.PanY, -1, 1);
+        ca.Zoom = Numero("zoom", ca.Zoom, 1, 4);
+        ca.PanX = Numero("panX", ca.PanX, -1, 1);
+        ca.PanY = Numero("panY", ca.PanY, -1, 1);
         // Normalizes to 0–359 and then down to a multiple of 90. Example: −90 gives 270, and 135
         // gives 90.
         if (cmd["rotacao"] is { } rt) ca.Rotacao = ((int)rt % 360 + 360) % 360 / 90 * 90;
         if (cmd["espelhar"] is { } esp) ca.Espelhar = (bool)esp;
-        ca.Brilho = NMaxLocal("brilho", ca.Brilho, -100, 100);
-        ca.Contraste = NMaxLocal("contraste", ca.Contraste, -100, 100);
-        ca.Saturacao = NMaxLocal("saturacao", ca.Saturacao, -100, 100);
-        ca.Temperatura = NMaxLocal("temperatura", ca.Temperatura, -100, 100);
-        ca.Gama = NMaxLocal("gama", ca.Gama, -100, 100);
+        ca.Brilho = Numero("brilho", ca.Brilho, -100, 100);
+        ca.Contraste = Numero("contraste", ca.Contraste, -100, 100);
+        ca.Saturacao = Numero("saturacao", ca.Saturacao, -100, 100);
+        ca.Temperatura = Numero("temperatura", ca.Temperatura, -100, 100);
+        ca.Gama = Numero("gama", ca.Gama, -100, 100);
 
         string Texto(string k, string atual, params string[] validos)
         {
@@ -759,12 +759,12 @@ sealed class Motor
         // one is kept.
         if (res != null) ca.Resolucao = Camera.Resolucoes.Any(r => r.Item2 == (int)res) ? (int)res : ca.Resolucao;
         ca.Ampliacao = Texto("ampliacao", ca.Ampliacao, "rapida", "nitida", "maxima");
-        ca.Nitidez = NMaxLocal("nitidez", ca.Nitidez, 0, 100);
-        ca.Ruido = NMaxLocal("ruido", ca.Ruido, 0, 100);
+        ca.Nitidez = Numero("nitidez", ca.Nitidez, 0, 100);
+        ca.Ruido = Numero("ruido", ca.Ruido, 0, 100);
         ca.Captura = Texto("captura", ca.Captura);
-        ca.QualidadeJpeg = (int)NMaxLocal("qualidadeJpeg", ca.QualidadeJpeg, 50, 100);
+        ca.QualidadeJpeg = (int)Numero("qualidadeJpeg", ca.QualidadeJpeg, 50, 100);
         ca.Modo = Texto("modo", ca.Modo, "normal", "contraluz", "poucaLuz", "luzForte", "equilibrada");
-        ca.Intensidade = NMaxLocal("intensidade", ca.Intensidade, 0, 100);
+        ca.Intensidade = Numero("intensidade", ca.Intensidade, 0, 100);
         if (cmd["exposicaoPeloRosto"] is { } expt) ca.ExposicaoPeloRosto = (bool)expt;
         var efeito = cmd["efeito"] is { } ef ? (string?)ef : null;
         // Accessories are not valid as the main effect. The empty string clears the effect, and
@@ -791,11 +791,11 @@ sealed class Motor
         ca.Batom = CorDe("batom", ca.Batom);
         ca.Blush = CorDe("blush", ca.Blush);
         ca.Sombra = CorDe("sombra", ca.Sombra);
-        ca.Maquiagem = NMaxLocal("maquiagem", ca.Maquiagem, 0, 100);
+        ca.Maquiagem = Numero("maquiagem", ca.Maquiagem, 0, 100);
         if (cmd["semSobrancelhas"] is { } ss) ca.SemSobrancelhas = (bool)ss;
         if (cmd["olhosEBoca"] is { } aop) ca.OlhosEBoca = (bool)aop;
-        ca.Tamanho = NMaxLocal("tamanho", ca.Tamanho, 60, 160);
-        ca.Desfoque = NMaxLocal("desfoque", ca.Desfoque, 0, 100);
+        ca.Tamanho = Numero("tamanho", ca.Tamanho, 60, 160);
+        ca.Desfoque = Numero("desfoque", ca.Desfoque, 0, 100);
         JsonObject? ctrl = null;
         if (cmd["controle"] is JsonObject co && (string?)co["nome"] is { } nome)
         {

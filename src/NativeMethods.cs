@@ -95,9 +95,9 @@ internal static class NativeMethods {
         // A bit set in ControlMask with the same bit clear in StateMask means that throttling
         // mechanism is turned off rather than left to the system.
         var info = new POWER_THROTTLING_STATE { Version = 1, ControlMask = 0x5, StateMask = 0 };
-        bool Certo = SetProcessInformation(GetCurrentProcess(), 4, ref info, Marshal.SizeOf<POWER_THROTTLING_STATE>());
+        bool certo = SetProcessInformation(GetCurrentProcess(), 4, ref info, Marshal.SizeOf<POWER_THROTTLING_STATE>());
         timeBeginPeriod(1);
-        return Certo;
+        return certo;
     }
 
     // Desliga a economia de energia dessa thread.

@@ -51,9 +51,9 @@ sealed class Pareamento
             // to stop.
             for (int tentativa = 0; tentativa < 3; tentativa++)
             {
-                var m1 = Fio.LerJson(ssl);
-                if ((string?)m1["t"] != "prova") break; // cancelou do lado deles ou perdeu a conexão
-                var prova = Convert.FromHexString((string?)m1["mac"] ?? "");
+                var msg = Fio.LerJson(ssl);
+                if ((string?)msg["t"] != "prova") break; // cancelou do lado deles ou perdeu a conexão
+                var prova = Convert.FromHexString((string?)msg["mac"] ?? "");
                 // Cada um só controla a própria metade, para nunca amarrarem a mesma mensagem duas vezes
                 if (CryptographicOperations.FixedTimeEquals(prova, Mac(codigo, $"A|{thumbDele}|{m.Thumb}")))
                 {
