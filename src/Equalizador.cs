@@ -65,7 +65,7 @@ internal sealed class Equalizador(ISampleProvider fonte, Func<EqAjustes> atual) 
         usado = p;
         taxaUsada = taxa;
         var lista = new List<double[]>();
-        double soma = 0;
+        double maiorGanho = 0;
         if (p is { Ligado: true })
         {
             var g = Limitar(p.Graves);
@@ -76,14 +76,14 @@ internal sealed class Equalizador(ISampleProvider fonte, Func<EqAjustes> atual) 
             if (a != 0) lista.Add(Biquad(Tipo.Agudos, F_AGUDOS, Q_PRATELEIRA, a, taxa));
             // This is the largest positive gain, not a sum; cuts never raise the level. For misto,
             // max(4.5, −3, 2) = 4.5 dB.
-            soma = Math.Max(0, Math.Max(g, Math.Max(m, a)));
+            maiorGanho = Math.Max(0, Math.Max(g, Math.Max(m, a)));
         }
         // There are four states per band (2 channels × z1, z2). The state is kept when only the
         // coefficients change, so a gain change does not cause a click.
         if (lista.Count != coef.Length) z = new double[lista.Count * 4];
         coef = lista.ToArray();
         // A 4.5 dB boost gives a 10^(−4.5/20) ≈ 0.596 input gain, which offsets the peak boost.
-        ganho = Math.Pow(10, -soma / 20);
+        ganho = Math.Pow(10, -maiorGanho / 20);
     }
 
     /// <summary>
@@ -99,36 +99,36 @@ internal sealed class Equalizador(ISampleProvider fonte, Func<EqAjustes> atual) 
         // 1.413.
         var a = Math.Pow(10, db / 40);             //db>0→impulso, db<0→cut
         // The normalized angular frequency; for example, 1000 Hz at 48000 gives ≈ 0.1309 rad.
-        var k = 2 * Math.PI * f0 / taxa;
-        var cor = Math.Cos(k);
-        var alf = Math.Sin(k) / (2 * q);
-        var alota = 2 * Math.Sqrt(a) * alf;
+        var w0 = 2 * Math.PI * f0 / taxa;
+        var cosW0 = Math.Cos(w0);
+        var alfa = Math.Sin(w0) / (2 * q);
+        var alfaPrateleira = 2 * Math.Sqrt(a) * alfa;
         double b0, b1, b2, a0, a1, a2;
         switch (tipo)
         {
             case Tipo.Graves:
-                b0 = a * ((a + 1) - (a - 1) * cor + alota);
-                b1 = 2 * a * ((a - 1) - (a + 1) * cor);
-                b2 = a * ((a + 1) - (a - 1) * cor - alota);
-                a0 = (a + 1) + (a - 1) * cor + alota;
-                a1 = -2 * ((a - 1) + (a + 1) * cor);
-                a2 = (a + 1) + (a - 1) * cor - alota;
+                b0 = a * ((a + 1) - (a - 1) * cosW0 + alfaPrateleira);
+                b1 = 2 * a * ((a - 1) - (a + 1) * cosW0);
+                b2 = a * ((a + 1) - (a - 1) * cosW0 - alfaPrateleira);
+                a0 = (a + 1) + (a - 1) * cosW0 + alfaPrateleira;
+                a1 = -2 * ((a - 1) + (a + 1) * cosW0);
+                a2 = (a + 1) + (a - 1) * cosW0 - alfaPrateleira;
                 break;
             case Tipo.Agudos:
-                b0 = a * ((a + 1) + (a - 1) * cor + alota);
-                b1 = -2 * a * ((a - 1) + (a + 1) * cor);
-                b2 = a * ((a + 1) + (a - 1) * cor - alota);
-                a0 = (a + 1) - (a - 1) * cor + alota;
-                a1 = 2 * ((a - 1) - (a + 1) * cor);
-                a2 = (a + 1) - (a - 1) * cor - alota;
+                b0 = a * ((a + 1) + (a - 1) * cosW0 + alfaPrateleira);
+                b1 = -2 * a * ((a - 1) + (a + 1) * cosW0);
+                b2 = a * ((a + 1) + (a - 1) * cosW0 - alfaPrateleira);
+                a0 = (a + 1) - (a - 1) * cosW0 + alfaPrateleira;
+                a1 = 2 * ((a - 1) - (a + 1) * cosW0);
+                a2 = (a + 1) - (a - 1) * cosW0 - alfaPrateleira;
                 break;
             default:
-                b0 = 1 + alf * a;
-                b1 = -2 * cor;
-                b2 = 1 - alf * a;
-                a0 = 1 + alf / a;
-                a1 = -2 * cor;
-                a2 = 1 - alf / a;
+                b0 = 1 + alfa * a;
+                b1 = -2 * cosW0;
+                b2 = 1 - alfa * a;
+                a0 = 1 + alfa / a;
+                a1 = -2 * cosW0;
+                a2 = 1 - alfa / a;
                 break;
         }
         return [b0 / a0, b1 / a0, b2 / a0, a1 / a0, a2 / a0];
@@ -157,29 +157,29 @@ internal sealed class Equalizador(ISampleProvider fonte, Func<EqAjustes> atual) 
                 var eqz = new Equalizador(seno, () => eq);
                 // 19200 floats make 9600 stereo frames, which is 0.2 s at 48 kHz. This first read
                 // lets the filter transient settle before measuring.
-                var lixo = new float[19200];
-                eqz.Read(lixo, 0, lixo.Length);           //estado descartado
-                double feno = 0, fsaida = 0;
+                var amostras = new float[19200];
+                eqz.Read(amostras, 0, amostras.Length);           //estado descartado
+                double energiaEntrada = 0, energiaSaida = 0;
                 // Five blocks measure 1 s of signal.
                 for (int b = 0; b < 5; b++)
                 {
                     // Pos is read before each block so the reference sine lines up with the input
                     // frames of that block.
                     var no = seno.Pos;
-                    eqz.Read(lixo, 0, lixo.Length);
-                    for (int i = 0; i < lixo.Length; i += 2)
+                    eqz.Read(amostras, 0, amostras.Length);
+                    for (int i = 0; i < amostras.Length; i += 2)
                     {
                         // The unfiltered input is rebuilt from the frame index; only the left
                         // channel is compared.
                         var n = Math.Sin(2 * Math.PI * f * (no + i / 2) / 48_000) * 0.5;
-                        feno += n * n;
-                        fsaida += (double)lixo[i] * lixo[i];
+                        energiaEntrada += n * n;
+                        energiaSaida += (double)amostras[i] * amostras[i];
                     }
                 }
                 // The power ratio in dB, where 0 means flat. Invariant formatting keeps keys like
                 // "12000" without culture separators.
                 resposta[f.ToString(CultureInfo.InvariantCulture)] =
-                    Math.Round(10 * Math.Log10(fsaida / feno), 3);
+                    Math.Round(10 * Math.Log10(energiaSaida / energiaEntrada), 3);
             }
             saida[nome] = resposta;
         }

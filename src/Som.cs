@@ -171,12 +171,12 @@ internal sealed class Som
         FecharSaida();
         using var en = new MMDeviceEnumerator();
         var dev = en.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
-        var out_ = dev.AudioClient.MixFormat;               // ex.: 48 kHz estéreo, f32
+        var fmt = dev.AudioClient.MixFormat;               // ex.: 48 kHz estéreo, f32
         anel ??= new Anel();
         anel.Configurar(taxa);
         ISampleProvider onda = new Equalizador(anel, () => eqAtual);
-        if (taxa != out_.SampleRate) onda = new Reamostrar(onda, out_.SampleRate);
-        if (out_.Channels != 2) onda = new Canais(onda, out_.Channels);
+        if (taxa != fmt.SampleRate) onda = new Reamostrar(onda, fmt.SampleRate);
+        if (fmt.Channels != 2) onda = new Canais(onda, fmt.Channels);
         saida = new WasapiOut(dev, AudioClientShareMode.Shared, true, 12);
         saida.Init(new SampleToWaveProvider(onda));
         saida.Play();
@@ -212,33 +212,33 @@ internal sealed class Som
     private void LacoRecebe(Socket sock)
     {
         N.SemEconomiaNaThread();
-        var lixo = new byte[4096];
+        var recebido = new byte[4096];
         var buf = new byte[4096];
-        var rotulo = new byte[12];          // quatro bytes em zero + a sequência que veio no pacote
+        var nonce = new byte[12];          // quatro bytes em zero + a sequência que veio no pacote
         EndPoint de = new IPEndPoint(IPAddress.Any, 0);
         while (true)
         {
             int n;
             // Disposing the socket in PararRecepcaoSemTrava makes ReceiveFrom throw. That is how
             // this thread ends.
-            try { n = sock.ReceiveFrom(lixo, ref de); }
+            try { n = sock.ReceiveFrom(recebido, ref de); }
             catch { return; }              // fechado para encerrar
             try
             {
                 // The smallest packet is an 8-byte sequence, a 16-byte tag, and the 7-byte clear
                 // header. Anything shorter cannot hold a valid body.
                 if (n < 8 + 16 + 7) continue;
-                var seq = BinaryPrimitives.ReadUInt64LittleEndian(lixo);
+                var seq = BinaryPrimitives.ReadUInt64LittleEndian(recebido);
                 int corpoLen = n - 24;
                 // The nonce is 4 zero bytes followed by the 8 sequence bytes. This matches Enviar,
                 // which builds it the same way, so each sequence number gives a distinct nonce
                 // under one key.
-                lixo.AsSpan(0, 8).CopyTo(rotulo.AsSpan(4));
+                recebido.AsSpan(0, 8).CopyTo(nonce.AsSpan(4));
                 var aes = cifraRecebe;
                 if (aes is null) return;
                 // Decrypt throws CryptographicException when the tag does not match. That lands in
                 // the silent catch below, so foreign or corrupted packets never reach the ring.
-                aes.Decrypt(rotulo, lixo.AsSpan(24, corpoLen), lixo.AsSpan(8, 16), buf.AsSpan(0, corpoLen));
+                aes.Decrypt(nonce, recebido.AsSpan(24, corpoLen), recebido.AsSpan(8, 16), buf.AsSpan(0, corpoLen));
 
                 // pacote atrasado é descartado: tocar fora de ordem estraga o som
                 if (seq <= ultimoSeq && ultimoSeq != 0) continue;
@@ -249,9 +249,9 @@ internal sealed class Som
                 pacotesRecebidos++;
 
                 int taxa = BinaryPrimitives.ReadInt32LittleEndian(buf);
-                int quadrosPct = BinaryPrimitives.ReadUInt16LittleEndian(buf.AsSpan(4));
+                int quadros = BinaryPrimitives.ReadUInt16LittleEndian(buf.AsSpan(4));
                 // taxa(4) + quadros(2) + formato(1)
-                if (taxa < 8000 || taxa > 192000 || buf[6] != FORMATO_F32 || 7 + (quadrosPct * 8) > corpoLen) continue;
+                if (taxa < 8000 || taxa > 192000 || buf[6] != FORMATO_F32 || 7 + (quadros * 8) > corpoLen) continue;
 
                 // The first packet, or a change in the sender's rate, reopens the output (or
                 // reconfigures the ring in no-input mode). This runs under the lock, because the
@@ -271,7 +271,7 @@ internal sealed class Som
 
                 // Writing the frames happens outside the lock. anel is read once here and may be
                 // null while the output is being torn down.
-                anel?.Escrever(buf.AsSpan(7, quadrosPct * 8), quadrosPct);
+                anel?.Escrever(buf.AsSpan(7, quadros * 8), quadros);
             }
             // pacote que não confere com a chave: descarta
             catch (CryptographicException) { }
@@ -890,9 +890,9 @@ internal sealed class Som
                 if (total > espaco)
                 {
                     // cheio: descarta o mais antigo
-                    int don = total - espaco;
-                    ler = (ler + don) % dados.Length;
-                    quantos -= don;
+                    int excesso = total - espaco;
+                    ler = (ler + excesso) % dados.Length;
+                    quantos -= excesso;
                 }
                 for (int i = 0; i < total; i++)
                 {
@@ -913,9 +913,9 @@ internal sealed class Som
                 if (total > espaco)
                 {
                     // cheio: descarta o mais antigo
-                    int don = total - espaco;
-                    ler = (ler + don) % dados.Length;
-                    quantos -= don;
+                    int excesso = total - espaco;
+                    ler = (ler + excesso) % dados.Length;
+                    quantos -= excesso;
                 }
                 for (int i = 0; i < total; i++)
                 {
@@ -945,10 +945,10 @@ internal sealed class Som
                 // atraso muito acima da folga: pula direto para perto do alvo
                 if (quantos / 2 > Quadros(segurancaMs + 120))
                 {
-                    int tol = ((quantos / 2) - Quadros(segurancaMs + 10)) * 2;
-                    ler = (ler + tol) % dados.Length;
-                    quantos -= tol;
-                    Descartes += tol / 2;
+                    int pular = ((quantos / 2) - Quadros(segurancaMs + 10)) * 2;
+                    ler = (ler + pular) % dados.Length;
+                    quantos -= pular;
+                    Descartes += pular / 2;
                 }
 
                 // descarta os quadros pendentes aos poucos, espalhados pela leitura

@@ -187,10 +187,10 @@ internal static class TesteSom
         if (outros.Count == 0) { Console.WriteLine("so ha uma saida de som neste computador: nada a testar"); return 0; }
         var saida2 = outros[0];
         var padrao = en.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
-        bool mudoPadrao = padrao.AudioEndpointVolume.Mute, mudoS2 = saida2.AudioEndpointVolume.Mute;
+        bool mudoPadrao = padrao.AudioEndpointVolume.Mute, mudoSaida2 = saida2.AudioEndpointVolume.Mute;
 
-        var wav0 = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "obviro-teste-s2.wav");
-        WaveFileWriter.CreateWaveFile16(wav0, new SignalGenerator(48000, 2) { Frequency = 440, Gain = 0.25 }.Take(TimeSpan.FromMilliseconds(1500)));
+        var wav = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "obviro-teste-s2.wav");
+        WaveFileWriter.CreateWaveFile16(wav, new SignalGenerator(48000, 2) { Frequency = 440, Gain = 0.25 }.Take(TimeSpan.FromMilliseconds(1500)));
 
         // A medição é feita na loopback da SAÍDA 2: produto interno com 440 Hz,
         // em blocos de 50 ms.
@@ -234,17 +234,17 @@ internal static class TesteSom
                 // The output is disposed when the enclosing using scope ends, after the capture
                 // stops.
                 using var ondaMudas = ondaSaida2;
-                var ignorar = new float[48000];
+                var amostras = new float[48000];
                 using (new CapturaDeApps((dados, bytes) =>
                 {
                     int q = bytes / 8;
                     // The buffer grows only when a callback delivers more frames than it holds;
                     // after that it is reused.
-                    if (ignorar.Length < q * 2) ignorar = new float[q * 2];
-                    System.Buffer.BlockCopy(dados, 0, ignorar, 0, q * 8);
+                    if (amostras.Length < q * 2) amostras = new float[q * 2];
+                    System.Buffer.BlockCopy(dados, 0, amostras, 0, q * 8);
                     // Captured frames are pushed into the ring that feeds output 2. This is the
                     // bridge under test.
-                    anel.Escrever(ignorar, q);
+                    anel.Escrever(amostras, q);
                     quadrosEco += q;
                 }))
                 {
@@ -252,7 +252,7 @@ internal static class TesteSom
                     // blocks already include the bridged path.
                     cap.StartRecording();
                     // Um .wav a 48 kHz, igual ao que o disparador manda — no caminho do hi-fi.
-                    string cmd = "powershell.exe -NoProfile -WindowStyle Hidden -Command (New-Object Media.SoundPlayer '" + wav0.Replace("'", "''") + "').PlaySync()";
+                    string cmd = "powershell.exe -NoProfile -WindowStyle Hidden -Command (New-Object Media.SoundPlayer '" + wav.Replace("'", "''") + "').PlaySync()";
                     var psi = new System.Diagnostics.ProcessStartInfo("powershell.exe",
                         "-NoProfile -Command \"Invoke-CimMethod Win32_Process -MethodName Create -Arguments @{CommandLine=\\\"" + cmd + "\\\"} | Out-Null\"")
                     { CreateNoWindow = true, UseShellExecute = false };
@@ -263,8 +263,8 @@ internal static class TesteSom
         }
         finally
         {
-            padrao.AudioEndpointVolume.Mute = mudoPadrao; saida2.AudioEndpointVolume.Mute = mudoS2;
-            try { System.IO.File.Delete(wav0); } catch { }
+            padrao.AudioEndpointVolume.Mute = mudoPadrao; saida2.AudioEndpointVolume.Mute = mudoSaida2;
+            try { System.IO.File.Delete(wav); } catch { }
         }
 
         // -1 means the ring was never created.
@@ -277,8 +277,8 @@ internal static class TesteSom
         double vol = saida2.AudioEndpointVolume.MasterVolumeLevelScalar;
         // Loopback may report the level either before or after output 2's own volume, so both 0.25
         // and 0.25·volume are accepted.
-        bool calado = Math.Abs(limpo - 0.25) < 0.03 || Math.Abs(limpo - 0.25 * vol) < 0.03;
-        bool ok = quadrosEco > 0 && calado;
+        bool noNivel = Math.Abs(limpo - 0.25) < 0.03 || Math.Abs(limpo - 0.25 * vol) < 0.03;
+        bool ok = quadrosEco > 0 && noNivel;
         Console.WriteLine(string.Create(CultureInfo.InvariantCulture, $"saida2={saida2.FriendlyName} ({taxa} Hz, volume {vol:0.00}) padrao={padrao.FriendlyName} quadrosDaCaptura={quadrosEco} tomNaSaida2={limpo:0.0000} esperado=0.25 (ou {0.25 * vol:0.0000} com o volume) faltas={faltas} saidasMudas=sim {(ok ? "OK" : "FALHOU")}"));
         return ok ? 0 : 1;
     }
