@@ -52,14 +52,14 @@ internal sealed partial class Camera
 
     private static void Ler(Socket s, byte[] b, int n)
     {
-        int y = 0;
-        while (y < n)
+        int lidos = 0;
+        while (lidos < n)
         {
-            int m = s.Receive(b, y, n - y, SocketFlags.None);
+            int recebidos = s.Receive(b, lidos, n - lidos, SocketFlags.None);
             // Receive returning 0 means the peer closed the connection. Without this check the
             // loop would never end.
-            if (m <= 0) throw new IOException("a conexão da câmera fechou");
-            y += m;
+            if (recebidos <= 0) throw new IOException("a conexão da câmera fechou");
+            lidos += recebidos;
         }
     }
 

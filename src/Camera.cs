@@ -261,8 +261,8 @@ internal sealed partial class Camera(Motor m)
                 // header.
                 c.Encrypt(nonce, plain, plain, pacote.AsSpan(12, 16));
 
-                int m = 0;
-                while (m < total) m += s.Send(pacote, m, total - m, SocketFlags.None);
+                int enviados = 0;
+                while (enviados < total) enviados += s.Send(pacote, enviados, total - enviados, SocketFlags.None);
                 QuadrosEnviados++;
             }
         }

@@ -111,11 +111,11 @@ internal sealed class CameraIA : IDisposable
         // slide across from the old face.
         if (ultimo is not null && Math.Abs(bruto.X + bruto.W / 2 - ultimo.X - ultimo.W / 2) > ultimo.W * 1.5)
             foreach (var f in filtros) f.Zerar();
-        var mov = agora / 1000.0;
+        var segundos = agora / 1000.0;
         double[] v = [bruto.X, bruto.Y, bruto.W, bruto.H, bruto.OlhoE.X, bruto.OlhoE.Y, bruto.OlhoD.X, bruto.OlhoD.Y,
             bruto.Nariz.X, bruto.Nariz.Y, bruto.BocaE.X, bruto.BocaE.Y, bruto.BocaD.X, bruto.BocaD.Y];
         // The filtered values overwrite the raw ones in place.
-        for (var i = 0; i < v.Length; i++) v[i] = filtros[i].Filtrar(v[i], mov, bruto.W / 100);
+        for (var i = 0; i < v.Length; i++) v[i] = filtros[i].Filtrar(v[i], segundos, bruto.W / 100);
         ultimo = new Rosto(v[0], v[1], v[2], v[3], new Ponto(v[4], v[5]), new Ponto(v[6], v[7]),
             new Ponto(v[8], v[9]), new Ponto(v[10], v[11]), new Ponto(v[12], v[13]), 1) { Pontos = pontos };
         ultimoEm = agora;

@@ -49,7 +49,7 @@ internal static class CameraImagem
             int y = yp * 2, uvRow = L * A + yp * L;
             for (int xp = 0; xp < L; xp += 2)
             {
-                int r = 0, g = 0;
+                int somaU = 0, somaV = 0;
                 for (int dy = 0; dy < 2; dy++)
                 {
                     int p = ((y + dy) * L + xp) * 4, o = (y + dy) * L + xp;
@@ -62,11 +62,11 @@ internal static class CameraImagem
                         nv12[o + dx] = (byte)((((47 * rr + 157 * gr + 16 * b + 128) >> 8) + 16)); // Y
                         // Chroma is summed over the 2×2 block without rounding, then divided by 4
                         // below, so U and V come from the block average rather than one sample.
-                        r += (-26 * rr - 86 * gr + 112 * b); g += (112 * rr - 102 * gr - 10 * b);
+                        somaU += (-26 * rr - 86 * gr + 112 * b); somaV += (112 * rr - 102 * gr - 10 * b);
                     }
                 }
-                nv12[uvRow + xp]     = (byte)Math.Clamp((((r / 4 + 128) >> 8) + 128), 16, 240); // U
-                nv12[uvRow + xp + 1] = (byte)Math.Clamp((((g / 4 + 128) >> 8) + 128), 16, 240); // V
+                nv12[uvRow + xp]     = (byte)Math.Clamp((((somaU / 4 + 128) >> 8) + 128), 16, 240); // U
+                nv12[uvRow + xp + 1] = (byte)Math.Clamp((((somaV / 4 + 128) >> 8) + 128), 16, 240); // V
             }
         });
     }

@@ -47,10 +47,10 @@ internal sealed class CameraLuz
         // pull.
         float taxa = (float)(0.82 * forca);
         float borda = (float)(6 + 14 * forca);
-        Span<int> letra = stackalloc int[256];
+        Span<int> pesos = stackalloc int[256];
         for (int v = 0; v < 256; v++)
-            letra[v] = (int)(256f * taxa * Math.Exp(-(v / borda) * (v / borda)));
-        int[] tab = letra.ToArray();
+            pesos[v] = (int)(256f * taxa * Math.Exp(-(v / borda) * (v / borda)));
+        int[] tab = pesos.ToArray();
         var ant = anterior;
         Parallel.For(0, H, Paralelo, y => LinhaRuido(bgra, ant, y * W * 4, W, tab));
     }
@@ -73,11 +73,11 @@ internal sealed class CameraLuz
                 {
                     int ab = p[0], ag = p[1], ar = p[2];
                     int hb = q[0], hg = q[1], hr = q[2];
-                    int dr = ar - hr, dg = ag - hg, dbl = ab - hb;
+                    int dr = ar - hr, dg = ag - hg, db = ab - hb;
                     // Green counts twice, and the sum is divided by 4. A change of 8 in every
                     // channel gives (8+16+8)>>2 = 8 as the motion value. Capping it at 255 keeps
                     // the table lookup in range.
-                    int mov = (dbl < 0 ? -dbl : dbl) + 2 * (dg < 0 ? -dg : dg) + (dr < 0 ? -dr : dr);
+                    int mov = (db < 0 ? -db : db) + 2 * (dg < 0 ? -dg : dg) + (dr < 0 ? -dr : dr);
                     mov >>= 2;
                     int a = t[mov > 255 ? 255 : mov];
                     // The weight a runs from 0 to 256, where 256 means taking all of the previous
@@ -115,15 +115,15 @@ internal sealed class CameraLuz
         // Gamma 100 gives an exponent of 0.5, which lifts mid-tones, and -100 gives 2. Neutra is
         // true only when every setting lands exactly on its identity value.
         double g = Math.Pow(2, -Math.Clamp(aj.Gama, -100, 100) / 100.0);
-        double tmp = Math.Clamp(aj.Temperatura, -100, 100) / 100.0 * 0.12;
-        t.Neutra = br == 0 && k == 1 && g == 1 && tmp == 0;
+        double temperatura = Math.Clamp(aj.Temperatura, -100, 100) / 100.0 * 0.12;
+        t.Neutra = br == 0 && k == 1 && g == 1 && temperatura == 0;
         for (int v = 0; v < 256; v++)
         {
             double cor = Math.Pow(v / 255.0, g);
             cor = (cor - 0.5) * k + 0.5 + br;
-            t.R[v] = B8(cor * (1 + tmp));
+            t.R[v] = B8(cor * (1 + temperatura));
             t.G[v] = B8(cor);
-            t.B[v] = B8(cor * (1 - tmp));
+            t.B[v] = B8(cor * (1 - temperatura));
         }
         cache = (aj, t);
         return t;

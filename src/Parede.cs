@@ -72,15 +72,15 @@ internal sealed partial class Parede {
         try {
             // Fewer than 4 bytes makes this throw, which the catch below reports as a failure. A
             // length past the end of the buffer is rejected before slicing.
-            var ml = BinaryPrimitives.ReadInt32LittleEndian(d);
-            if (ml <= 0 || ml > d.Length - 4)
+            var tamCab = BinaryPrimitives.ReadInt32LittleEndian(d);
+            if (tamCab <= 0 || tamCab > d.Length - 4)
                 throw new InvalidDataException("cabeçalho inválido");
-            var met = JsonNode.Parse(d.AsSpan(4, ml))
+            var cab = JsonNode.Parse(d.AsSpan(4, tamCab))
                 ?? throw new InvalidDataException("cabeçalho vazio");
             // These are read before any check that can fail, so the refusal and error replies
             // carry them.
-            id = (string?)met["id"] ?? "";
-            titulo = (string?)met["titulo"] ?? "";
+            id = (string?)cab["id"] ?? "";
+            titulo = (string?)cab["titulo"] ?? "";
             if (!m.Cfg.Ajustes.ReceberParede) {
                 // Recusa é cortesia, não bloqueio: o outro computador sabe que não pegou,
                 // em vez de ficar olhando a barra andar para o lado e nunca chegar a 100%.
@@ -88,11 +88,11 @@ internal sealed partial class Parede {
                 Ui.Enviar(new { t = "parede", estado = "recusada-aqui", id, titulo });
                 return;
             }
-            var ext = (string?)met["ext"] ?? ".jpg";
+            var ext = (string?)cab["ext"] ?? ".jpg";
             // Only the four listed extensions can reach a file name; anything else is stored as
             // .jpg.
             if (!Extensoes.Contains(ext)) ext = ".jpg";
-            var img = d.AsSpan(4 + ml);
+            var img = d.AsSpan(4 + tamCab);
             // Anything under 1024 bytes is treated as an empty image.
             if (img.Length < 1024) throw new InvalidDataException("a imagem chegou vazia");
             // Each reception runs on its own thread. The lock keeps saving the original, writing,
@@ -113,7 +113,7 @@ internal sealed partial class Parede {
                     File.WriteAllBytes(arquivo + ".parte", img.ToArray());
                     File.Move(arquivo + ".parte", arquivo, true);
                 }
-                Aplicar(arquivo, (string?)met["ajuste"], (string?)met["cor"]);
+                Aplicar(arquivo, (string?)cab["ajuste"], (string?)cab["cor"]);
                 // This pattern also matches leftover .parte files. original-* copies and the JSON
                 // files are never touched here.
                 foreach (var velho in Directory.GetFiles(pasta, "artwall-*"))

@@ -11,8 +11,8 @@ internal static class TesteCamera
     public static int Rodar(string[] args)
     {
         Environment.SetEnvironmentVariable("OBVIRO_CAMERA_TESTE", "1");
-        int ir = Array.IndexOf(args, "--foto");
-        string? foto = ir >= 0 && ir + 1 < args.Length ? args[ir + 1] : null;
+        int iFoto = Array.IndexOf(args, "--foto");
+        string? foto = iFoto >= 0 && iFoto + 1 < args.Length ? args[iFoto + 1] : null;
         int iservir = Array.IndexOf(args, "--servir");
         // Arguments are read as --servir <seconds>. --foto, when present, is the image to serve.
         if (iservir >= 0) return Servir(int.Parse(args[iservir + 1]), foto);
@@ -24,20 +24,20 @@ internal static class TesteCamera
             Console.WriteLine($"importada: {f.Id} {f.W}x{f.H} pendente={f.Pendente} olhoE=({f.OlhoE?[0]:0},{f.OlhoE?[1]:0}) olhoD=({f.OlhoD?[0]:0},{f.OlhoD?[1]:0}) boca=({f.Boca?[0]:0},{f.Boca?[1]:0}) rosto={f.Rosto:0}");
             if (foto != null)
             {
-                byte[] ost = File.ReadAllBytes(foto);
+                byte[] arqFoto = File.ReadAllBytes(foto);
                 CameraAjustes p = new CameraAjustes { Efeito = f.Id };
-                byte[] outro = new byte[CameraEscala.BytesNv12(1920, 1080)];
+                byte[] saida = new byte[CameraEscala.BytesNv12(1920, 1080)];
                 using CameraProcesso proc = new CameraProcesso();
                 // Only the output of the last of the 8 passes is saved. The same processor is
                 // reused, so each pass runs with the state left by the previous ones.
                 for (int v = 0; v < 8; v++)
                 {
-                    (byte[] nv12, int pl, int pa) = CameraImagem.Decodificar(ost, ost.Length, p).GetAwaiter().GetResult();
-                    proc.Processar(nv12, pl, pa, p, 1920, 1080, outro);
+                    (byte[] bgra, int pl, int pa) = CameraImagem.Decodificar(arqFoto, arqFoto.Length, p).GetAwaiter().GetResult();
+                    proc.Processar(bgra, pl, pa, p, 1920, 1080, saida);
                 }
                 // The output is 1920x1080 NV12, and the preview row stride passed is the width.
                 File.WriteAllBytes(Path.Combine(args[iimportar + 2], f.Id + "-aplicada.jpg"),
-                    CameraImagem.Previa(outro, 1920, 1080, 1920));
+                    CameraImagem.Previa(saida, 1920, 1080, 1920));
             }
             return 0;
         }
@@ -241,7 +241,7 @@ internal static class TesteCamera
         Console.WriteLine("servindo");
         Stopwatch relogio = Stopwatch.StartNew();
         byte[] quadro = Array.Empty<byte>();
-        (byte[] nv12, int l, int a)? img = null;
+        (byte[] bgra, int l, int a)? img = null;
         if (foto != null)
         {
             byte[] f = File.ReadAllBytes(foto);
@@ -255,12 +255,12 @@ internal static class TesteCamera
                 if (quadro.Length != CameraEscala.BytesNv12(l, a)) quadro = new byte[CameraEscala.BytesNv12(l, a)];
                 if (img != null)
                 {
-                    (byte[] nv12, int l0, int a0) = img.Value;
+                    (byte[] bgra, int l0, int a0) = img.Value;
                     double t = relogio.Elapsed.TotalSeconds;
                     // Pan swings within ±0.8 horizontally and ±0.5 vertically at different rates,
                     // so the framing keeps moving along a non-repeating path. Zoom 1.12 leaves
                     // margin to pan into.
-                    escala.ParaNv12(nv12, l0, a0,
+                    escala.ParaNv12(bgra, l0, a0,
                         new CameraAjustes { Zoom = 1.12, PanX = Math.Sin(t * 0.9) * 0.8, PanY = Math.Sin(t * 0.6) * 0.5, Ampliacao = "rapida" },
                         l, a, 1, quadro);
                 }
@@ -313,17 +313,17 @@ internal static class TesteCamera
                 byte[] arqFundo = File.ReadAllBytes(Environment.GetCommandLineArgs()[iFundo + 1]);
                 for (int v = 0; v < 10; v++)
                 {
-                    (byte[] fundoNv12, int fundoL, int fundoA) =
+                    (byte[] fundoBgra, int fundoL, int fundoA) =
                         CameraImagem.Decodificar(arqFundo, arqFundo.Length, ajuste).GetAwaiter().GetResult();
-                    proc.Processar(fundoNv12, fundoL, fundoA, ajuste, l, a, nv12);
+                    proc.Processar(fundoBgra, fundoL, fundoA, ajuste, l, a, nv12);
                 }
             }
             // Only the 12th pass lands in nv12 for the saved jpg. The timings and face come from
             // the same reused processor.
             for (int i = 0; i < 12; i++)
             {
-                (byte[] nv12Origem, int lo, int ao) = CameraImagem.Decodificar(arq, arq.Length, ajuste).GetAwaiter().GetResult();
-                proc.Processar(nv12Origem, lo, ao, ajuste, l, a, nv12);
+                (byte[] bgraOrigem, int lo, int ao) = CameraImagem.Decodificar(arq, arq.Length, ajuste).GetAwaiter().GetResult();
+                proc.Processar(bgraOrigem, lo, ao, ajuste, l, a, nv12);
             }
             byte[] jpg = CameraImagem.Previa(nv12, l, a, l);
             File.WriteAllBytes(Path.Combine(pasta, nome + ".jpg"), jpg);
@@ -433,10 +433,10 @@ internal static class TesteCamera
                         // warm-up time is excluded.
                         if (i == 3) cpu0 = Process.GetCurrentProcess().TotalProcessorTime;
                         deco.Restart();
-                        (byte[] nv12, int pl, int pa) = CameraImagem.Decodificar(arq, arq.Length, aj).GetAwaiter().GetResult();
+                        (byte[] quadro, int pl, int pa) = CameraImagem.Decodificar(arq, arq.Length, aj).GetAwaiter().GetResult();
                         double milDeco = deco.Elapsed.TotalMilliseconds;
                         efe.Restart();
-                        proc.Processar(nv12, pl, pa, aj, saidaL, saidaA, saida);
+                        proc.Processar(quadro, pl, pa, aj, saidaL, saidaA, saida);
                         double milEfe = efe.Elapsed.TotalMilliseconds;
                         if (i >= 3) { sdeco += milDeco; sefe += milEfe; totais.Add(milDeco + milEfe); }
                     }
@@ -448,26 +448,26 @@ internal static class TesteCamera
                     if (mediana > 33) Console.WriteLine("   (acima de 33 ms: com o PC ocupado, a camera cai abaixo de 30 q/s nesse modo)");
                 }
             }
-        // a cor: um cinza 128 convertido pelo caminho GDI+ e pela escala, conferido contra os
+        // a cor: um cinza 128 convertido pelo CameraImagem e pela escala, conferido contra os
         // numeros esperados.
         byte[] barra = new byte[64 * 64 * 4];
         // Every pixel is 128 in B, G and R with opaque alpha, so any sample position should give
         // the same result.
         for (int i = 0; i < barra.Length; i += 4) { barra[i] = barra[i + 1] = barra[i + 2] = 128; barra[i + 3] = 255; }
-        byte[] nv12Gdi = new byte[64 * 64 * 3 / 2];
-        CameraImagem.ParaNv12(barra, 64, 64, nv12Gdi);
-        byte[] nv12Fcc = new byte[64 * 64 * 3 / 2];
-        new CameraEscala().ParaNv12(barra, 64, 64, new CameraAjustes(), 64, 64, 1, nv12Fcc);
+        byte[] nv12Imagem = new byte[64 * 64 * 3 / 2];
+        CameraImagem.ParaNv12(barra, 64, 64, nv12Imagem);
+        byte[] nv12Escala = new byte[64 * 64 * 3 / 2];
+        new CameraEscala().ParaNv12(barra, 64, 64, new CameraAjustes(), 64, 64, 1, nv12Escala);
         // For gray 128, limited-range luma is 16 + 128*219/255 ≈ 125.9, which rounds to 126, and
         // both chroma values are the neutral 128. A tolerance of 1 allows for rounding in either
         // path.
-        bool corOk = Math.Abs(nv12Gdi[0] - 126) <= 1 && Math.Abs(nv12Gdi[64 * 64] - 128) <= 1
-            && Math.Abs(nv12Gdi[64 * 64 + 1] - 128) <= 1
-            && Math.Abs(nv12Fcc[2080] - 126) <= 1 && Math.Abs(nv12Fcc[64 * 64 + 40] - 128) <= 1
-            && Math.Abs(nv12Fcc[64 * 64 + 41] - 128) <= 1;
-        Console.WriteLine("cinza 128 -> Y " + nv12Gdi[0] + "/" + nv12Fcc[2080]
-            + " U " + nv12Gdi[64 * 64] + "/" + nv12Fcc[64 * 64 + 40]
-            + " V " + nv12Gdi[64 * 64 + 1] + "/" + nv12Fcc[64 * 64 + 41]
+        bool corOk = Math.Abs(nv12Imagem[0] - 126) <= 1 && Math.Abs(nv12Imagem[64 * 64] - 128) <= 1
+            && Math.Abs(nv12Imagem[64 * 64 + 1] - 128) <= 1
+            && Math.Abs(nv12Escala[2080] - 126) <= 1 && Math.Abs(nv12Escala[64 * 64 + 40] - 128) <= 1
+            && Math.Abs(nv12Escala[64 * 64 + 41] - 128) <= 1;
+        Console.WriteLine("cinza 128 -> Y " + nv12Imagem[0] + "/" + nv12Escala[2080]
+            + " U " + nv12Imagem[64 * 64] + "/" + nv12Escala[64 * 64 + 40]
+            + " V " + nv12Imagem[64 * 64 + 1] + "/" + nv12Escala[64 * 64 + 41]
             + (corOk ? " ok" : " ERRADO"));
         if (!corOk) erros++;
         return erros;

@@ -129,16 +129,16 @@ internal static class Webcam
                 // não comprimido: o leitor entrega em RGB32
                 if (f.Tipo != MJPG)
                 {
-                    var um = MediaFoundationApi.CreateMediaType();
-                    um.SetGUID(MT_MAJOR, VIDEO);
-                    um.SetGUID(MT_SUBTYPE, RGB32);
+                    var saida = MediaFoundationApi.CreateMediaType();
+                    saida.SetGUID(MT_MAJOR, VIDEO);
+                    saida.SetGUID(MT_SUBTYPE, RGB32);
                     // Media Foundation packs the frame size as width in the high 32 bits and
                     // height in the low 32, so 1280x720 becomes (1280 << 32) | 720.
-                    um.SetUINT64(MT_FRAME_SIZE, (((long)f.L) << 32) | (uint)f.A);
+                    saida.SetUINT64(MT_FRAME_SIZE, (((long)f.L) << 32) | (uint)f.A);
                     // RGB32 uses 4 bytes per pixel, so a row is L*4 bytes; a width of 1280 gives a
                     // stride of 5120.
-                    um.SetUINT32(MT_DEFAULT_STRIDE, f.L * 4);
-                    rd.SetCurrentMediaType(PRIMEIRO_VIDEO, IntPtr.Zero, um);
+                    saida.SetUINT32(MT_DEFAULT_STRIDE, f.L * 4);
+                    rd.SetCurrentMediaType(PRIMEIRO_VIDEO, IntPtr.Zero, saida);
                 }
                 Usado = f;
                 Ui.Log($"câmera: {Nome}, {f.L}x{f.A} {f.Nome} a {f.Fps:0.#} q/s");
@@ -353,8 +353,7 @@ internal static class Webcam
                 // dropped to avoid a leak.
                 Marshal.Release(p);   // solta a ref do array; fica a do GetObject
                 string nome = "Câmera", id = "";
-                // Nothing in the shown code gives the id a fallback, so a device whose link cannot
-                // be read gets an empty id.
+                // A device whose link cannot be read gets an empty id.
                 try { obj.GetAllocatedString(FRIENDLY_NAME, out nome, out int _); } catch { }
                 try { obj.GetAllocatedString(SYMBOLIC_LINK, out id, out int _); } catch { }
                 lista.Add((id, nome, obj));
@@ -373,13 +372,13 @@ internal static class Webcam
     public static (IMFActivate ativ, object fonte, string id, string nome) Abrir(string id)
     {
         var todos = Ativadores();
-        var (identidade, nome, ativ) =
+        var (idAchado, nome, ativ) =
             todos.FirstOrDefault(t => t.id == id);
         if (ativ == null)
         {
             // sem o id pedido: a primeira câmera que não seja a deste programa,
             // salvo com a env OBVIRO_CAMERA_TESTE=1.
-            (identidade, nome, ativ) = todos.FirstOrDefault(t =>
+            (idAchado, nome, ativ) = todos.FirstOrDefault(t =>
                 !EhDoObviro(t.nome)
                 || Environment.GetEnvironmentVariable("OBVIRO_CAMERA_TESTE") == "1");
         }
@@ -389,7 +388,7 @@ internal static class Webcam
         if (ativ == null) throw new InvalidOperationException("nenhuma câmera neste computador");
 
         ativ.ActivateObject(IID_IMFMediaSource, out var fonte);
-        return (ativ, fonte, identidade, nome);
+        return (ativ, fonte, idAchado, nome);
     }
 
     /// <summary>Dispositivo cujo nome identifica o próprio Obviro.</summary>
@@ -435,7 +434,7 @@ internal static class Webcam
             if (sel >= 0) return sel;
         }
         int melhor = -1;
-        double pn = double.MinValue;
+        double melhorNota = double.MinValue;
         for (int i = 0; i < fs.Count; i++)
         {
             var f = fs[i];
@@ -451,7 +450,7 @@ internal static class Webcam
             if (f.Tipo == MJPG) p += 5e7;
             else if (f.Tipo != NV12 && f.Tipo != YUY2 && f.Tipo != RGB32) continue;
             p += f.Fps;
-            if (p > pn) { pn = p; melhor = i; }
+            if (p > melhorNota) { melhorNota = p; melhor = i; }
         }
         return melhor;
     }
