@@ -348,11 +348,11 @@ internal sealed class CameraEscala
         }
         for (; x2 < largura; x2++)
         {
-            float horizontal = baixoF[x2], vertical = cimaF[x2];
-            float minimo = horizontal < vertical ? horizontal : vertical;
-            float maximo = horizontal < vertical ? vertical : horizontal;
-            float sem = linha[x2], grudado = sem < minimo ? minimo : sem > maximo ? maximo : sem;
-            linha[x2] = sem + (grudado - sem) * trava;
+            float baixo = baixoF[x2], cima = cimaF[x2];
+            float minimo = baixo < cima ? baixo : cima;
+            float maximo = baixo < cima ? cima : baixo;
+            float soma = linha[x2], grudado = soma < minimo ? minimo : soma > maximo ? maximo : soma;
+            linha[x2] = soma + (grudado - soma) * trava;
         }
     }
 
@@ -373,11 +373,11 @@ internal sealed class CameraEscala
             {
                 int k = j * w + i;
                 float c = copia[k];
-                float mn = copia[k - w], mo = copia[k + w];
-                float n = copia[k - 1], o = copia[k + 1];
-                float passa = (mn + mo + n + o) * 0.25f;
+                float n = copia[k - w], s = copia[k + w];
+                float o = copia[k - 1], l = copia[k + 1];
+                float passa = (n + s + o + l) * 0.25f;
                 float v = c + (c - passa) * quanto;
-                float mnv = MathF.Min(MathF.Min(MathF.Min(mn, mo), MathF.Min(n, o)), c), mxv = MathF.Max(MathF.Max(MathF.Max(mn, mo), MathF.Max(n, o)), c);
+                float mnv = MathF.Min(MathF.Min(MathF.Min(n, s), MathF.Min(o, l)), c), mxv = MathF.Max(MathF.Max(MathF.Max(n, s), MathF.Max(o, l)), c);
                 // Limiting the result to the range of the pixel and its neighbours keeps the
                 // sharpening from creating halos.
                 y[k] = v < mnv ? mnv : v > mxv ? mxv : v;
